@@ -129,7 +129,7 @@ class Program
         return false;
     }
 
-    private static void ConfigureServices(IServiceCollection services, AppConfig config, RuntimeOptions runtimeOptions)
+    internal static void ConfigureServices(IServiceCollection services, AppConfig config, RuntimeOptions runtimeOptions)
     {
         services.AddLogging(builder =>
         {
@@ -159,13 +159,14 @@ class Program
         Services.OutputStorageRegistrar.Register(services, config);
     }
 
-    private static void ApplySetupModeOverrides(AppConfig config, bool isSetupMode)
+    internal static void ApplySetupModeOverrides(AppConfig config, bool isSetupMode)
     {
         if (!isSetupMode)
         {
             return;
         }
 
+        config.Playwright.Headless = false;
         foreach (var dashboard in config.Dashboards)
         {
             if (dashboard.Login?.Enabled == true &&

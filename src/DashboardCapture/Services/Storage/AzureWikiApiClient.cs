@@ -34,8 +34,8 @@ public class AzureWikiApiClient : IAzureWikiApiClient
         _httpClient.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Basic", encodedPat);
 
-        _baseUrl = $"https://dev.azure.com/{Uri.EscapeDataString(config.Organization)}/{Uri.EscapeDataString(config.Project)}/_apis/wiki/wikis/{Uri.EscapeDataString(config.WikiIdentifier)}";
-        _gitBaseUrl = $"https://dev.azure.com/{Uri.EscapeDataString(config.Organization)}/{Uri.EscapeDataString(config.Project)}/_apis/git/repositories";
+        _baseUrl = $"{config.BaseUrl}/{Uri.EscapeDataString(config.Organization)}/{Uri.EscapeDataString(config.Project)}/_apis/wiki/wikis/{Uri.EscapeDataString(config.WikiIdentifier)}";
+        _gitBaseUrl = $"{config.BaseUrl}/{Uri.EscapeDataString(config.Organization)}/{Uri.EscapeDataString(config.Project)}/_apis/git/repositories";
     }
 
     public async Task<string> UploadAttachmentAsync(string fileName, byte[] data)

@@ -1,0 +1,11 @@
+using MimeKit;
+
+namespace DashboardCapture.Interfaces;
+
+/// <summary>
+/// Sends one email message.
+/// </summary>
+public interface IEmailSender
+{
+    Task SendAsync(MimeMessage message);
+}

@@ -1,0 +1,9 @@
+namespace DashboardCapture.Interfaces;
+
+/// <summary>
+/// Captures every configured dashboard.
+/// </summary>
+public interface IScreenshotService
+{
+    Task<bool> CaptureAllDashboardsAsync();
+}
