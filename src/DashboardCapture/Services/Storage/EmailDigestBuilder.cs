@@ -54,11 +54,11 @@ public static class EmailDigestBuilder
             builder.Attachments.Add(fileName, data);
         }
 
-        var closingHtml = $"<p style=\"font-family:sans-serif;\">Automated dashboard report — {captures.Count} capture(s), {runDate:yyyy-MM-dd HH:mm}.</p>";
+        var summaryHtml = $"<p style=\"font-family:sans-serif;\">Automated dashboard report — {captures.Count} capture(s), {runDate:yyyy-MM-dd HH:mm}.</p>";
         
         builder.HtmlBody = config.InlineImages
-            ? closingHtml + string.Join("\n", sections)
-            : closingHtml + "<ul>" + string.Join("\n", sections) + "</ul>";
+            ? summaryHtml + string.Join("\n", sections)
+            : summaryHtml + "<ul>" + string.Join("\n", sections) + "</ul>";
             
         builder.TextBody = $"Automated dashboard report — {captures.Count} capture(s), {runDate:yyyy-MM-dd HH:mm}.\n" +
                            string.Join("\n", captures.Select(c => $"- {c.FileName} (attached)"));
